@@ -285,12 +285,12 @@ namespace UnifiedIODotNET
                         returnCode = ResolveWSDPortToIPAddress64(pWSDPort, ptrBuffer, size);
                     else
                         returnCode = ResolveWSDPortToIPAddress32(pWSDPort, ptrBuffer, size);
+                    // PtrToStringAuto reads UTF-16 on Windows, which matches the Unicode declaration
+                    // of the resolver.
+                    pIPAddress = Marshal.PtrToStringAuto(ptrBuffer);
                 }
                 else
                     returnCode = -2;
-                // PtrToStringAuto reads UTF-16 on Windows, which matches the Unicode declaration
-                // of the resolver.
-                pIPAddress = Marshal.PtrToStringAuto(ptrBuffer);
                 Marshal.FreeHGlobal(ptrBuffer);
                 ptrBuffer = IntPtr.Zero;
             }
