@@ -17,6 +17,11 @@ namespace UnifiedIODotNET
         public const int E_FAIL = -1;
         public const int INVALIDARG = -2;
         public const int ZERO = 0;
+        /// <summary>
+        /// Size of a VARIANT in a 64-bit process, and its type tag for a BSTR.
+        /// </summary>
+        public const int VARIANTSIZE = 24;
+        public const short VT_BSTR = 8;
     }
 
     public enum HTTP_Auth_Scheme

@@ -14,13 +14,17 @@ namespace UnifiedIODotNET
         /// </summary>
         private IntPtr pMIBConnection;
 
+        /// <summary>
+        /// The 64-bit imports take the VARIANT through a pointer, as Windows x64 passes it anyway:
+        /// no other runtime marshals object as a VARIANT. The wrappers fill and read it.
+        /// </summary>
         [DllImport("hpbuio32", EntryPoint = "GetValue", CharSet = CharSet.Unicode,
         CallingConvention = CallingConvention.Cdecl)]
         public static extern int GetValue32(IntPtr pMIBConnection, string oid, out object value);
 
         [DllImport("hpbuio64", EntryPoint = "GetValue", CharSet = CharSet.Unicode,
         CallingConvention = CallingConvention.Cdecl)]
-        public static extern int GetValue64(IntPtr pMIBConnection, string oid, out object value);
+        public static extern int GetValue64(IntPtr pMIBConnection, string oid, IntPtr value);
 
         [DllImport("hpbuio32", EntryPoint = "GetNextValue", CharSet = CharSet.Unicode,
         CallingConvention = CallingConvention.Cdecl)]
@@ -28,7 +32,7 @@ namespace UnifiedIODotNET
 
         [DllImport("hpbuio64", EntryPoint = "GetNextValue", CharSet = CharSet.Unicode,
         CallingConvention = CallingConvention.Cdecl)]
-        public static extern int GetNextValue64(IntPtr pMIBConnection, string oid, IntPtr nativeNextOid, int maxLength, out object value);
+        public static extern int GetNextValue64(IntPtr pMIBConnection, string oid, IntPtr nativeNextOid, int maxLength, IntPtr value);
 
         [DllImport("hpbuio32", EntryPoint = "SetValue", CharSet = CharSet.Unicode,
         CallingConvention = CallingConvention.Cdecl)]
@@ -36,7 +40,7 @@ namespace UnifiedIODotNET
 
         [DllImport("hpbuio64", EntryPoint = "SetValue", CharSet = CharSet.Unicode,
         CallingConvention = CallingConvention.Cdecl)]
-        public static extern int SetValue64(IntPtr pMIBConnection, string oid, object value);
+        public static extern int SetValue64(IntPtr pMIBConnection, string oid, IntPtr value);
 
         [DllImport("hpbuio32", EntryPoint = "SetTimeOut", CharSet = CharSet.Unicode,
         CallingConvention = CallingConvention.Cdecl)]
@@ -95,10 +99,12 @@ namespace UnifiedIODotNET
             {
                 if (IntPtr.Size == 8)
                 {
-                    if (MIBConnection.GetValue64(this.pMIBConnection, oid, out value) == Constants.S_OK)
+                    IntPtr nativeValue = MIBConnection.AllocVariant(null);
+                    if (MIBConnection.GetValue64(this.pMIBConnection, oid, nativeValue) == Constants.S_OK)
                     {
                         retVal = true;
                     }
+                    value = MIBConnection.FreeVariant(nativeValue);
                 }
                 else if (MIBConnection.GetValue32(this.pMIBConnection, oid, out value) == Constants.S_OK)
                 {
@@ -155,11 +161,13 @@ namespace UnifiedIODotNET
             {
                 if (IntPtr.Size == 8)
                 {
+                    IntPtr nativeValue = MIBConnection.AllocVariant(null);
                     // The length passed is in characters, not bytes: (1408 * 2) >> 1 = 1408.
-                    if (MIBConnection.GetNextValue64(this.pMIBConnection, oid,nativeNextOid ,(Constants.OIDMAXLENGTH * 2) >> 1, out value) == Constants.S_OK)
+                    if (MIBConnection.GetNextValue64(this.pMIBConnection, oid,nativeNextOid ,(Constants.OIDMAXLENGTH * 2) >> 1, nativeValue) == Constants.S_OK)
                     {
                         retVal = true;
                     }
+                    value = MIBConnection.FreeVariant(nativeValue);
                 }
                 else if (MIBConnection.GetNextValue32(this.pMIBConnection, oid,nativeNextOid, (Constants.OIDMAXLENGTH * 2)>>1, out value) == Constants.S_OK)
                 {
@@ -188,7 +196,9 @@ namespace UnifiedIODotNET
                 {
                     // Success is only the exact S_OK code; any other native return, including
                     // positive ones, means false.
-                    retVal = (MIBConnection.SetValue64(this.pMIBConnection, oid, value) == Constants.S_OK);
+                    IntPtr nativeValue = MIBConnection.AllocVariant(value);
+                    retVal = (MIBConnection.SetValue64(this.pMIBConnection, oid, nativeValue) == Constants.S_OK);
+                    MIBConnection.FreeVariant(nativeValue);
                 }
                 else
                 {
@@ -196,6 +206,26 @@ namespace UnifiedIODotNET
                 }
             }
             return retVal;
+        }
+        /// <summary>
+        /// Allocates a VARIANT holding value (VT_EMPTY for null) for the 64-bit imports
+        /// </summary>
+        private static IntPtr AllocVariant(object value)
+        {
+            IntPtr nativeValue = Marshal.AllocHGlobal(Constants.VARIANTSIZE);
+            Marshal.GetNativeVariantForObject(value, nativeValue);
+            return nativeValue;
+        }
+        /// <summary>
+        /// Reads the value of a VARIANT from AllocVariant, then frees it with the BSTR it may hold
+        /// </summary>
+        private static object FreeVariant(IntPtr nativeValue)
+        {
+            object value = Marshal.GetObjectForNativeVariant(nativeValue);
+            if (Marshal.ReadInt16(nativeValue) == Constants.VT_BSTR)
+                Marshal.FreeBSTR(Marshal.ReadIntPtr(nativeValue, 8));
+            Marshal.FreeHGlobal(nativeValue);
+            return value;
         }
         /// <summary>
         /// Sets the SNMP response time in milliseconds

@@ -2,13 +2,15 @@
  * Stand-in for the vendor's native device I/O libraries hpbuio64 and hpbuiodm64, which cannot be
  * had here. stubs/build.sh builds this one file under both names. It is written from the callers
  * in src/ and does the real work: devices are folders under $HPBUIO_DEVICES (see README.md), HTTP
- * goes through libcurl to the device's IP address.
+ * goes through libcurl and SNMP through net-snmp to the device's IP address.
  * Strings from src/ arrive as UTF-16 (CharSet.Unicode under Mono); handles are pointers made here.
  */
 #include <arpa/inet.h>
 #include <curl/curl.h>
 #include <dirent.h>
 #include <limits.h>
+#include <net-snmp/net-snmp-config.h>
+#include <net-snmp/net-snmp-includes.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -367,3 +369,145 @@ int WriteFirmwareUpdateData(Provider *p, const char *buffer, int length)
 }
 
 void CloseDeviceConnection(Provider *p) { p->connected = 0; }
+
+/* SNMP v2c, community public, on UDP 161 of the device. Values travel in a 24-byte VARIANT. */
+
+enum { S_OK = 0, E_FAIL = -1, INVALIDARG = -2 };
+enum { VT_EMPTY = 0, VT_I2 = 2, VT_I4 = 3, VT_BSTR = 8, VT_I1 = 16, VT_UI1 = 17, VT_UI2 = 18, VT_UI4 = 19, VT_INT = 22, VT_UINT = 23 };
+
+typedef struct {
+    uint16_t vt, reserved[3];
+    union { int8_t i1; int16_t i2; int32_t i4; uint8_t ui1; uint16_t ui2; uint32_t ui4; uint16_t *bstr; void *record[2]; } u;
+} VARIANT;
+
+/* A BSTR: the byte length, then the UTF-16 characters, each widened from a byte of s. */
+static uint16_t *make_bstr(const unsigned char *s, size_t n)
+{
+    uint32_t *p = malloc(4 + 2 * n + 2);
+    uint16_t *w = (uint16_t *)(p + 1);
+    size_t i;
+    p[0] = 2 * n;
+    for (i = 0; i < n; i++) w[i] = s[i];
+    w[n] = 0;
+    return w;
+}
+
+static void oid_text(const oid *name, size_t len, char *text, size_t size)
+{
+    size_t i, n = 0;
+    text[0] = 0;
+    for (i = 0; i < len && n < size; i++) n += snprintf(text + n, size - n, i ? ".%lu" : "%lu", (unsigned long)name[i]);
+}
+
+static void to_variant(const netsnmp_variable_list *var, VARIANT *v)
+{
+    char text[MAX_OID_LEN * 11];
+    const unsigned char *ip = var->val.string;
+    switch (var->type) {
+    case ASN_INTEGER: v->vt = VT_I4; v->u.i4 = (int32_t)*var->val.integer; break;
+    case ASN_COUNTER: case ASN_GAUGE: case ASN_TIMETICKS: v->vt = VT_UI4; v->u.ui4 = (uint32_t)*var->val.integer; break;
+    case ASN_OCTET_STR: v->vt = VT_BSTR; v->u.bstr = make_bstr(var->val.string, var->val_len); break;
+    case ASN_IPADDRESS:
+        snprintf(text, sizeof text, "%u.%u.%u.%u", ip[0], ip[1], ip[2], ip[3]);
+        v->vt = VT_BSTR; v->u.bstr = make_bstr((unsigned char *)text, strlen(text));
+        break;
+    case ASN_OBJECT_ID:
+        oid_text(var->val.objid, var->val_len / sizeof(oid), text, sizeof text);
+        v->vt = VT_BSTR; v->u.bstr = make_bstr((unsigned char *)text, strlen(text));
+        break;
+    }
+}
+
+int CreateMIBConnection(Address *a, void **out)
+{
+    static int ready;
+    char peer[INET6_ADDRSTRLEN + 16];
+    netsnmp_session s;
+    if (!a || !a->ip[0]) return E_FAIL;
+    if (!ready) {
+        /* OIDs are numeric: load no MIB files and no configuration, so net-snmp prints nothing. */
+        setenv("MIBS", "", 1);
+        netsnmp_ds_set_boolean(NETSNMP_DS_LIBRARY_ID, NETSNMP_DS_LIB_DONT_READ_CONFIGS, 1);
+        init_snmp("hpbuio");
+        ready = 1;
+    }
+    snmp_sess_init(&s);
+    snprintf(peer, sizeof peer, strchr(a->ip, ':') ? "udp6:[%s]:161" : "udp:%s:161", a->ip);
+    s.peername = peer;
+    s.version = SNMP_VERSION_2c;
+    s.community = (u_char *)"public";
+    s.community_len = 6;
+    *out = snmp_sess_open(&s);
+    return *out ? S_OK : E_FAIL;
+}
+
+/* Sends one GET, GETNEXT or SET of oid16; S_OK leaves the answer in *response for the caller to free. */
+static int exchange(void *sess, int command, const uint16_t *oid16, const VARIANT *v, netsnmp_pdu **response)
+{
+    oid name[MAX_OID_LEN];
+    size_t len = MAX_OID_LEN;
+    char *text = utf8(oid16);
+    netsnmp_pdu *pdu = snmp_pdu_create(command);
+    long number;
+    int ok = read_objid(text, name, &len), type;
+    free(text);
+    *response = NULL;
+    if (!ok) { snmp_free_pdu(pdu); return E_FAIL; }
+    if (command != SNMP_MSG_SET) snmp_add_null_var(pdu, name, len);
+    else if (v->vt == VT_BSTR) {
+        text = utf8(v->u.bstr);
+        snmp_pdu_add_variable(pdu, name, len, ASN_OCTET_STR, text, strlen(text));
+        free(text);
+    } else {
+        switch (v->vt) {
+        case VT_I1: number = v->u.i1; break;
+        case VT_I2: number = v->u.i2; break;
+        case VT_I4: case VT_INT: number = v->u.i4; break;
+        case VT_UI1: number = v->u.ui1; break;
+        case VT_UI2: number = v->u.ui2; break;
+        case VT_UI4: case VT_UINT: number = v->u.ui4; break;
+        default: snmp_free_pdu(pdu); return INVALIDARG;
+        }
+        snmp_pdu_add_variable(pdu, name, len, ASN_INTEGER, &number, sizeof number);
+    }
+    if (snmp_sess_synch_response(sess, pdu, response) != STAT_SUCCESS || (*response)->errstat != SNMP_ERR_NOERROR)
+        return E_FAIL;
+    type = (*response)->variables->type;
+    return type == SNMP_NOSUCHOBJECT || type == SNMP_NOSUCHINSTANCE || type == SNMP_ENDOFMIBVIEW ? E_FAIL : S_OK;
+}
+
+int GetValue(void *sess, const uint16_t *oid16, VARIANT *value)
+{
+    netsnmp_pdu *response;
+    int rc = exchange(sess, SNMP_MSG_GET, oid16, NULL, &response);
+    if (rc == S_OK) to_variant(response->variables, value);
+    if (response) snmp_free_pdu(response);
+    return rc;
+}
+
+int GetNextValue(void *sess, const uint16_t *oid16, uint16_t *nextOid, int maxLength, VARIANT *value)
+{
+    char text[MAX_OID_LEN * 11];
+    netsnmp_pdu *response;
+    int rc = exchange(sess, SNMP_MSG_GETNEXT, oid16, NULL, &response);
+    if (maxLength > 0) nextOid[0] = 0;
+    if (rc == S_OK) {
+        oid_text(response->variables->name, response->variables->name_length, text, sizeof text);
+        widen(text, nextOid, maxLength);
+        to_variant(response->variables, value);
+    }
+    if (response) snmp_free_pdu(response);
+    return rc;
+}
+
+int SetValue(void *sess, const uint16_t *oid16, const VARIANT *value)
+{
+    netsnmp_pdu *response;
+    int rc = exchange(sess, SNMP_MSG_SET, oid16, value, &response);
+    if (response) snmp_free_pdu(response);
+    return rc;
+}
+
+void SetTimeOut(void *sess, int timeOut) { snmp_sess_session(sess)->timeout = timeOut * 1000L; }
+int GetTimeOut(void *sess) { return (int)(snmp_sess_session(sess)->timeout / 1000); }
+void DisposeMIBConnection(void *sess) { snmp_sess_close(sess); }
