@@ -15,8 +15,8 @@ namespace UnifiedIODotNET
         private IntPtr pMIBConnection;
 
         /// <summary>
-        /// The 64-bit imports take the VARIANT through a pointer, as Windows x64 passes it anyway:
-        /// no other runtime marshals object as a VARIANT. The wrappers fill and read it.
+        /// The 64-bit imports take the VARIANT through a pointer, as Windows x64 passes it anyway;
+        /// only the Windows runtime marshals object as a VARIANT. The wrappers fill and read it.
         /// </summary>
         [DllImport("hpbuio32", EntryPoint = "GetValue", CharSet = CharSet.Unicode,
         CallingConvention = CallingConvention.Cdecl)]

@@ -493,7 +493,7 @@ int GetNextValue(void *sess, const uint16_t *oid16, uint16_t *nextOid, int maxLe
     if (maxLength > 0) nextOid[0] = 0;
     if (rc == S_OK) {
         oid_text(response->variables->name, response->variables->name_length, text, sizeof text);
-        widen(text, nextOid, maxLength);
+        widen(text, nextOid, maxLength > 0 ? maxLength : 0);
         to_variant(response->variables, value);
     }
     if (response) snmp_free_pdu(response);
