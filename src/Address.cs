@@ -213,8 +213,8 @@ namespace UnifiedIODotNET
         }
 
         /// <summary>
-        /// Returns 0 without calling native code when the address handle is zero. In that case the
-        /// buffer contents read back are whatever AllocHGlobal left there.
+        /// Returns 0 without calling native code when the address handle is zero. In that case, or
+        /// when the native side writes nothing, the buffer is read back empty.
         /// </summary>
         public int GetDeviceAttributes(int IoControlCode, out string attributeBuffer, int size = 1024)
         {
@@ -224,6 +224,7 @@ namespace UnifiedIODotNET
             // size is in bytes and defaults to 1024. The native side is expected to write an ANSI
             // string that ends with a null byte inside this space.
             IntPtr ptrBuffer = Marshal.AllocHGlobal(size);
+            Marshal.Copy(new byte[size], 0, ptrBuffer, size);
 
             if (pAddress != IntPtr.Zero)
             {
@@ -249,6 +250,7 @@ namespace UnifiedIODotNET
         {
             int returnCode = 0;
             IntPtr ptrBuffer = Marshal.AllocHGlobal(outBufferSize);
+            Marshal.Copy(new byte[outBufferSize], 0, ptrBuffer, outBufferSize);
 
             if (pAddress != IntPtr.Zero)
             {
@@ -274,11 +276,12 @@ namespace UnifiedIODotNET
         {
             int returnCode = 0;
             pIPAddress = string.Empty;
+            IntPtr ptrBuffer = IntPtr.Zero;
             try
             {
                 // The buffer is allocated before size is checked. A negative size therefore throws
                 // inside AllocHGlobal and ends up in the catch block as -1.
-                IntPtr ptrBuffer = Marshal.AllocHGlobal(size);
+                ptrBuffer = Marshal.AllocHGlobal(size);
                 if (size > 0)
                 {
                     if (IntPtr.Size == 8)
@@ -291,20 +294,23 @@ namespace UnifiedIODotNET
                 }
                 else
                     returnCode = -2;
-                Marshal.FreeHGlobal(ptrBuffer);
-                ptrBuffer = IntPtr.Zero;
             }
             catch (Exception e)
             {
                 Console.WriteLine("{0} Something went wrong", e.Message);
                 returnCode = -1;
             }
+            finally
+            {
+                Marshal.FreeHGlobal(ptrBuffer);
+                ptrBuffer = IntPtr.Zero;
+            }
             return returnCode;
         }
 
         /// <summary>
-        /// The native side allocates the string buffer. The return code reflects the
-        /// DisposeStringBuffer call, which replaces the result of the fetch.
+        /// The native side allocates the string buffer. The return code is the fetch's, or the
+        /// DisposeStringBuffer call's when the fetch succeeded.
         /// </summary>
         public int GetDeviceLocaleStrings(string langCode, out string strBuffer)
         {
@@ -323,10 +329,13 @@ namespace UnifiedIODotNET
                 // Read the string before disposing the native buffer, because after disposal the
                 // pointer must not be used.
                 strBuffer = Marshal.PtrToStringAuto(ptrBuffer);
+                int disposeCode;
                 if (IntPtr.Size == 8)
-                    returnCode = DisposeStringBuffer64(ptrBuffer);
+                    disposeCode = DisposeStringBuffer64(ptrBuffer);
                 else
-                    returnCode = DisposeStringBuffer32(ptrBuffer);
+                    disposeCode = DisposeStringBuffer32(ptrBuffer);
+                if (returnCode == 0)
+                    returnCode = disposeCode;
                 ptrBuffer = IntPtr.Zero;
             }
             catch (Exception e)

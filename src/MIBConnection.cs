@@ -157,6 +157,7 @@ namespace UnifiedIODotNET
             // Buffer of OIDMAXLENGTH UTF-16 characters, e.g. 1408 * 2 = 2816 bytes; it is
             // allocated even when there is no connection and is always freed below.
             IntPtr nativeNextOid = Marshal.AllocHGlobal(Constants.OIDMAXLENGTH * 2);
+            Marshal.WriteInt16(nativeNextOid, 0);
             if (this.pMIBConnection != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -174,8 +175,8 @@ namespace UnifiedIODotNET
                     retVal = true;
                 }
             }           
-            // Reads the buffer even when the native call failed or was skipped, so nextOid holds
-            // whatever the uninitialised memory contains unless the native side wrote to it.
+            // The buffer starts as an empty string, so nextOid is empty unless the native side
+            // wrote to it.
             nextOid= Marshal.PtrToStringUni(nativeNextOid);
             Marshal.FreeHGlobal(nativeNextOid);
             nativeNextOid = IntPtr.Zero;

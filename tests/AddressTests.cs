@@ -25,9 +25,9 @@ namespace UnifiedIODotNET.Tests
         [Fact]
         public void ReadsDeviceAttributesByIoctlCode()
         {
+            string id;
             using (Address address = Address.CreateAddressFromPortName("USB001"))
             {
-                string id;
                 Assert.Equal(0, address.GetDeviceAttributes(ioctl.IOCTL_USBPRINT_GET_1284_ID, out id));
                 Assert.StartsWith("MFG:Stand-in;", id);
                 Assert.Contains("SN:SN0001;", id);
@@ -42,6 +42,16 @@ namespace UnifiedIODotNET.Tests
 
                 Assert.NotEqual(0, address.GetDeviceAttributes(ioctl.IOCTL_USBPRINT_GET_LPT_STATUS, out id));
             }
+
+            // With no handle nothing is written, so nothing but zeros may come back.
+            IntPtr bytes = Marshal.AllocHGlobal(18);
+            Assert.Equal(0, new Address().GetDeviceAttributes(ioctl.IOCTL_USBPRINT_GET_1284_ID, out id));
+            Assert.Equal(string.Empty, id);
+            Assert.Equal(0, new Address().GetDeviceAttributes(ioctl.IOCTL_GET_USB_DESCRIPTOR, IntPtr.Zero, 0, ref bytes, 18));
+            byte[] copy = new byte[18];
+            Marshal.Copy(bytes, copy, 0, 18);
+            Marshal.FreeHGlobal(bytes);
+            Assert.Equal(new byte[18], copy);
         }
 
         [Fact]
@@ -61,6 +71,7 @@ namespace UnifiedIODotNET.Tests
                 string strings;
                 Assert.Equal(0, address.GetDeviceLocaleStrings("en", out strings));
                 Assert.Contains("Ready=Ready", strings);
+                Assert.NotEqual(0, address.GetDeviceLocaleStrings("xx", out strings));
             }
         }
     }

@@ -51,6 +51,9 @@ namespace UnifiedIODotNET.Tests
             Assert.True(mib.GetNextValue(SysDescr, out nextOid, out value));
             Assert.Equal(SysObjectID, nextOid);
             Assert.StartsWith("1.3.6.1.4.1.", (string)value);
+
+            Assert.False(new MIBConnection().GetNextValue(SysDescr, out nextOid, out value));
+            Assert.Equal(string.Empty, nextOid);
         }
 
         [Fact]
