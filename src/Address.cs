@@ -60,9 +60,9 @@ namespace UnifiedIODotNET
         public static extern int GetDeviceAttribute64(IntPtr pAddress, int IoControlCode, IntPtr InBuffer, int InBufferSize, IntPtr outBuffer, int outBufferSize);
         
         [DllImport("hpbuio32", EntryPoint = "CreateMIBConnection", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int CreateMIBConnection32(IntPtr pAddress, ref IntPtr pHTTPRequest);
+        public static extern int CreateMIBConnection32(IntPtr pAddress, ref IntPtr pMIBConnection);
         [DllImport("hpbuio64", EntryPoint = "CreateMIBConnection", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int CreateMIBConnection64(IntPtr pAddress, ref IntPtr pHTTPRequest);
+        public static extern int CreateMIBConnection64(IntPtr pAddress, ref IntPtr pMIBConnection);
         
         [DllImport("hpbuio32", EntryPoint = "ResolveWSDPortToIPAddress", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern int ResolveWSDPortToIPAddress32(string pWSDportName, IntPtr pIPAddressBuffer, int size);
@@ -74,9 +74,9 @@ namespace UnifiedIODotNET
         /// released through its own DisposeStringBuffer, not Marshal.FreeHGlobal.
         /// </summary>
         [DllImport("hpbuiodm32", EntryPoint = "GetDeviceLocaleStrings", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int GetDeviceLocaleStrings32(IntPtr pAppress, string langCode, ref IntPtr ptrBuffer);
+        public static extern int GetDeviceLocaleStrings32(IntPtr pAddress, string langCode, ref IntPtr ptrBuffer);
         [DllImport("hpbuiodm64", EntryPoint = "GetDeviceLocaleStrings", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int GetDeviceLocaleStrings64(IntPtr pAppress, string langCode, ref IntPtr ptrBuffer);
+        public static extern int GetDeviceLocaleStrings64(IntPtr pAddress, string langCode, ref IntPtr ptrBuffer);
 
         [DllImport("hpbuiodm32", EntryPoint = "DisposeStringBuffer", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern int DisposeStringBuffer32(IntPtr ptrBuffer);

@@ -140,7 +140,7 @@ namespace UnifiedIODotNET
         public String GetContent()
         {
             IntPtr nativeStrPtr = IntPtr.Zero;
-            String contentType = String.Empty;
+            String content = String.Empty;
             if (this.pHTTPResponse != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -153,7 +153,7 @@ namespace UnifiedIODotNET
                 // empty string as the result.
                 try
                 {
-                    contentType = Marshal.PtrToStringAnsi(nativeStrPtr);
+                    content = Marshal.PtrToStringAnsi(nativeStrPtr);
                 }
                 catch (Exception e)
                 {
@@ -162,7 +162,7 @@ namespace UnifiedIODotNET
                 }
 
             }
-            return contentType;
+            return content;
         }
         /// <summary>
         /// Gets the contents from Http response in binary data format
@@ -174,7 +174,7 @@ namespace UnifiedIODotNET
             // empty array rather than null.
             byte[] retVal = new byte[this.GetContentAvailable()];
            
-            IntPtr nativeStrPtr = System.IntPtr.Zero;
+            IntPtr nativeStrPtr = IntPtr.Zero;
             if (this.pHTTPResponse != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -189,7 +189,7 @@ namespace UnifiedIODotNET
                     // The length is queried again here; if it differs from the earlier call the
                     // copy can overrun or underfill the array, and any exception is swallowed,
                     // leaving zeros in place.
-                    System.Runtime.InteropServices.Marshal.Copy(nativeStrPtr, retVal, 0, this.GetContentAvailable());
+                    Marshal.Copy(nativeStrPtr, retVal, 0, this.GetContentAvailable());
                 }
                 catch (Exception e)
                 {
