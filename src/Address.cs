@@ -128,7 +128,7 @@ namespace UnifiedIODotNET
             StreamType type = StreamType.LEDM;
             // Starts at -1 so that a zero address handle skips the native call and the method
             // returns null.
-            int returncode = -1;
+            int returncode = Constants.E_FAIL;
             if (pAddress != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -136,14 +136,14 @@ namespace UnifiedIODotNET
                 else
                     returncode = CreateHTTPRequest32(this.pAddress, ref pHTTPRequest, type);
             }
-            if (returncode == 0)
+            if (returncode == Constants.S_OK)
                 return new HTTPRequest(this.pHTTPRequest);
             return null;
         }
 
         public HTTPRequest CreateHTTPRequest(StreamType type)
         {
-            int returncode = -1;
+            int returncode = Constants.E_FAIL;
             if (pAddress != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -151,7 +151,7 @@ namespace UnifiedIODotNET
                 else
                     returncode = CreateHTTPRequest32(this.pAddress, ref pHTTPRequest, type);
             }
-            if (returncode == 0)
+            if (returncode == Constants.S_OK)
                 return new HTTPRequest(this.pHTTPRequest);
             return null;
         }
@@ -159,7 +159,7 @@ namespace UnifiedIODotNET
         public HTTPRequest CreateHTTPRequestEx()
         {
             StreamType type = StreamType.LEDM;
-            int returncode = -1;
+            int returncode = Constants.E_FAIL;
             if (pAddress != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -167,14 +167,14 @@ namespace UnifiedIODotNET
                 else
                     returncode = CreateHTTPRequestEx32(this.pAddress, ref pHTTPRequest, type);
             }
-            if (returncode == 0)
+            if (returncode == Constants.S_OK)
                 return new HTTPRequest(this.pHTTPRequest);
             return null;
         }
 
         public HTTPRequest CreateHTTPRequestEx(StreamType type)
         {
-            int returncode = -1;
+            int returncode = Constants.E_FAIL;
             if (pAddress != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -182,7 +182,7 @@ namespace UnifiedIODotNET
                 else
                     returncode = CreateHTTPRequestEx32(this.pAddress, ref pHTTPRequest, type);
             }
-            if (returncode == 0)
+            if (returncode == Constants.S_OK)
                 return new HTTPRequest(this.pHTTPRequest);
             return null;
         }
@@ -193,7 +193,7 @@ namespace UnifiedIODotNET
         /// </summary>
         public MIBConnection CreateMIBConnection()
         {
-            int returncode = -1;
+            int returncode = Constants.E_FAIL;
             if (pAddress != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -201,7 +201,7 @@ namespace UnifiedIODotNET
                 else
                     returncode = CreateMIBConnection32(this.pAddress, ref pMIBConnection);
             }
-            if (returncode == 0)
+            if (returncode == Constants.S_OK)
                 return new MIBConnection(this.pMIBConnection);
             return null;
         }
@@ -218,7 +218,7 @@ namespace UnifiedIODotNET
         /// </summary>
         public int GetDeviceAttributes(int IoControlCode, out string attributeBuffer, int size = 1024)
         {
-            int returnCode = 0;
+            int returnCode = Constants.S_OK;
             attributeBuffer = string.Empty;
 
             // size is in bytes and defaults to 1024. The native side is expected to write an ANSI
@@ -248,7 +248,7 @@ namespace UnifiedIODotNET
         /// </summary>
         public int GetDeviceAttributes(int IoControlCode, IntPtr InBuffer, int InBufferSize, ref IntPtr outBuffer, int outBufferSize)
         {
-            int returnCode = 0;
+            int returnCode = Constants.S_OK;
             IntPtr ptrBuffer = Marshal.AllocHGlobal(outBufferSize);
             Marshal.Copy(new byte[outBufferSize], 0, ptrBuffer, outBufferSize);
 
@@ -272,9 +272,9 @@ namespace UnifiedIODotNET
         /// size is in bytes, with a default of 260. A size of zero or less skips the native call
         /// and returns -2. Any exception is reported as -1.
         /// </summary>
-        public static int GetIPAddressFromWSDPort(string pWSDPort, out string pIPAddress, int size = 260)
+        public static int GetIPAddressFromWSDPort(string pWSDPort, out string pIPAddress, int size = Constants.PORTMAXLENGTH)
         {
-            int returnCode = 0;
+            int returnCode = Constants.S_OK;
             pIPAddress = string.Empty;
             IntPtr ptrBuffer = IntPtr.Zero;
             try
@@ -293,12 +293,12 @@ namespace UnifiedIODotNET
                     pIPAddress = Marshal.PtrToStringAuto(ptrBuffer);
                 }
                 else
-                    returnCode = -2;
+                    returnCode = Constants.INVALIDARG;
             }
             catch (Exception e)
             {
                 Console.WriteLine("{0} Something went wrong", e.Message);
-                returnCode = -1;
+                returnCode = Constants.E_FAIL;
             }
             finally
             {
@@ -314,7 +314,7 @@ namespace UnifiedIODotNET
         /// </summary>
         public int GetDeviceLocaleStrings(string langCode, out string strBuffer)
         {
-            int returnCode = 0;
+            int returnCode = Constants.S_OK;
             IntPtr ptrBuffer = IntPtr.Zero;
             strBuffer = string.Empty;
             try
@@ -334,14 +334,14 @@ namespace UnifiedIODotNET
                     disposeCode = DisposeStringBuffer64(ptrBuffer);
                 else
                     disposeCode = DisposeStringBuffer32(ptrBuffer);
-                if (returnCode == 0)
+                if (returnCode == Constants.S_OK)
                     returnCode = disposeCode;
                 ptrBuffer = IntPtr.Zero;
             }
             catch (Exception e)
             {
                 Console.WriteLine("{0} Something went wrong", e.Message);
-                returnCode = -1;
+                returnCode = Constants.E_FAIL;
             }
             return returnCode;
         }

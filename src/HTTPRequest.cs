@@ -128,9 +128,9 @@ namespace UnifiedIODotNET
             if (pHTTPRequest != IntPtr.Zero && method != null)
             {
                 if (IntPtr.Size == 8)
-                    returnvalue = (SetMethod64(pHTTPRequest, method)==0);
+                    returnvalue = (SetMethod64(pHTTPRequest, method) == Constants.S_OK);
                 else
-                    returnvalue = (SetMethod32(pHTTPRequest, method)==0);
+                    returnvalue = (SetMethod32(pHTTPRequest, method) == Constants.S_OK);
             }
                 return returnvalue;
         }
@@ -199,7 +199,7 @@ namespace UnifiedIODotNET
         /// </summary>
         public HTTPResponse GetResponse()
         {
-            int result = -1;
+            int result = Constants.E_FAIL;
             if (pHTTPRequest != IntPtr.Zero)
             {
                 if (IntPtr.Size == 8)
@@ -207,7 +207,7 @@ namespace UnifiedIODotNET
                 else
                     result = GetResponse32(this.pHTTPRequest, ref this.pHTTPResponse);
             }
-            if (result == 0)
+            if (result == Constants.S_OK)
                 return new HTTPResponse(this.pHTTPResponse);
             return null;
         }

@@ -163,14 +163,14 @@ namespace UnifiedIODotNET
                 if (IntPtr.Size == 8)
                 {
                     IntPtr nativeValue = MIBConnection.AllocVariant(null);
-                    // The length passed is in characters, not bytes: (1408 * 2) >> 1 = 1408.
-                    if (MIBConnection.GetNextValue64(this.pMIBConnection, oid,nativeNextOid ,(Constants.OIDMAXLENGTH * 2) >> 1, nativeValue) == Constants.S_OK)
+                    // The length passed is in characters, not bytes.
+                    if (MIBConnection.GetNextValue64(this.pMIBConnection, oid,nativeNextOid ,Constants.OIDMAXLENGTH, nativeValue) == Constants.S_OK)
                     {
                         retVal = true;
                     }
                     value = MIBConnection.FreeVariant(nativeValue);
                 }
-                else if (MIBConnection.GetNextValue32(this.pMIBConnection, oid,nativeNextOid, (Constants.OIDMAXLENGTH * 2)>>1, out value) == Constants.S_OK)
+                else if (MIBConnection.GetNextValue32(this.pMIBConnection, oid,nativeNextOid, Constants.OIDMAXLENGTH, out value) == Constants.S_OK)
                 {
                     retVal = true;
                 }
